@@ -18,7 +18,7 @@ public readonly ref struct RespReader
 {
     private readonly byte _prefix;
     /// <summary>
-    /// The children of an aggregate (a map counts its keys and values), or -1 for a null.
+    /// The children of an aggregate (a map counts its keys and values), the length of a bulk string, or -1 for a null.
     /// </summary>
     private readonly int _count;
     /// <summary>
