@@ -91,18 +91,18 @@ internal sealed class RespRetryTransactionExecutor : RespExecutorBase, ITransact
 
     public override ValueTask<RespPayload> SendAsync(RespRequest request, CancellationToken cancellationToken = default)
     {
+        // The recording outlives the caller's request, so it keeps an owned copy.
+        var owned = request.ToOwned();
         // Fire-and-forget payload commands get no proxy; the completed default handle is returned.
-        if ((request.Flags & CommandFlags.FireAndForget) != 0)
+        if ((owned.Flags & CommandFlags.FireAndForget) != 0)
         {
             // No one waits on a fire-and-forget handle.
-            Record(new RecordedPayload(request, ownsRequest: false, null!, cancellationToken));
+            Record(new RecordedPayload(owned, ownsRequest: true, null!, cancellationToken));
             return default;
         }
 
         var proxy = new TaskCompletionSource<RespPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // The request is recorded without ownership, relying on CopiesRequestOnSend for the
-        // caller's buffers.
-        Record(new RecordedPayload(request, ownsRequest: false, proxy, cancellationToken));
+        Record(new RecordedPayload(owned, ownsRequest: true, proxy, cancellationToken));
         return new ValueTask<RespPayload>(proxy.Task);
     }
 
