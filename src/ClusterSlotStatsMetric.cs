@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace StackExchange.Redis;
 
 /// <summary>
-/// Specifies a metric for retrieving cluster slot usage statistics through SERVER SLOT-STATS.
+/// Specifies a metric for retrieving cluster slot usage statistics through CLUSTER SLOT-STATS.
 /// </summary>
 [Experimental("SER012", UrlFormat = "https://docs.example/exp/{0}")]
 public enum ClusterSlotStatsMetric
