@@ -591,8 +591,7 @@ internal sealed class RespRetryTransactionExecutor : RespExecutorBase, ITransact
         {
             try
             {
-                var value = await attempt.ConfigureAwait(false);
-                _proxy!.TrySetResult(value);
+                _proxy!.TrySetResult(await attempt.ConfigureAwait(false));
             }
             catch (OperationCanceledException)
             {
